@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using LabJack.LabJackUD;
 
 namespace VelleTor
 {
@@ -16,6 +17,10 @@ namespace VelleTor
         /// </summary>
         public string firstFoundRetryMsg = "Select the \"Use First Found\" connection option and Program again.";
         public bool isProgramming;
+        /// <summary>
+        /// The UD driver's handle of the same device, which VelleTor passes to eGet and AddRequest.
+        /// </summary>
+        public int handle;
 
         protected Object sender;
 
@@ -39,6 +44,23 @@ namespace VelleTor
 
         public virtual void close()
         {
+        }
+
+        /// <summary>
+        /// Gets the UD driver's handle once the device is open: over USB by the serial number the
+        /// device reported, over Ethernet by IP address. A failed UD open is only logged, because a
+        /// U3 left in intermediate mode answers no UD query and is still programmed.
+        /// </summary>
+        protected void openUD(LJUD.DEVICE deviceType, bool ethernet, string address)
+        {
+            try
+            {
+                LJUD.OpenLabJack(deviceType, ethernet ? LJUD.CONNECTION.ETHERNET : LJUD.CONNECTION.USB, address, false, ref handle);
+            }
+            catch (Exception e)
+            {
+                Console.WriteLine("DeviceProgram: UD open failed: " + e.Message);
+            }
         }
     }
 }

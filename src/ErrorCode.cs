@@ -13,6 +13,26 @@ namespace VelleTor
         /// </summary>
         public static int lastError;
 
+        // The named codes VelleTor compares with; each has its text in toString.
+        public const int NOERROR = 0;
+        public const int RESET = 100;
+        public const int COULD_NOT_READ_VERSION = 101;
+        public const int BAD_TEST = 102;
+        public const int BAD_FILENAME = 103;
+        public const int DONTPROGRAM = 104;
+        public const int COULD_NOT_CONNECT_AFTER_RESET = 107;
+        public const int ERR_TYPE = 114;
+        public const int COULD_NOT_READ_FILENAME = 117;
+        public const int SERIAL_READ_ERR = 118;
+        public const int BAD_FILENAME_U3 = 119;
+        public const int MULTIPLE_DEVICES_FOUND = 120;
+        public const int GOOD_FIRMWARE = 200;
+        public const int AUTHENTICATION_FAIL = 660;
+        public const int DEVICENOTAUTHORIZED = 661;
+        public const int AUTHENTICATION_FAIL_U3 = 670;
+        public const int AUTHENTICATION_FAIL_UE9 = 671;
+        public const int UNEXPECTED_ERROR = 9999;
+
         public ErrorCode()
         {
             lastError = 0;

@@ -11,7 +11,7 @@ namespace VelleTor
 	/// <summary>
 	/// Summary description for Form1.
 	/// </summary>
-	public class Form1 : System.Windows.Forms.Form
+	public class VelleTor : System.Windows.Forms.Form
 	{
 		const bool InternalUse = false;
 
@@ -37,6 +37,9 @@ namespace VelleTor
 
 		//current version of the program
 		public static double VELLETOR_VERSION = 1.18;
+
+		//the UE9's TCP port
+		public const int UE9_PORT = 52360;
 
 		private System.Windows.Forms.OpenFileDialog openFileDialog1;
 		private System.Windows.Forms.Label fileLabel;
@@ -94,7 +97,7 @@ namespace VelleTor
 		/// </summary>
 		private System.ComponentModel.Container components = null;
 
-		public Form1()
+		public VelleTor()
 		{
 			InitializeComponent();
 			moreInit();
@@ -122,7 +125,7 @@ namespace VelleTor
 		/// </summary>
 		private void InitializeComponent()
 		{
-			System.Resources.ResourceManager myResources = new System.Resources.ResourceManager(typeof(Form1));
+			System.Resources.ResourceManager myResources = new System.Resources.ResourceManager(typeof(VelleTor));
 			this.openFileDialog1 = new System.Windows.Forms.OpenFileDialog();
 			this.browseButton = new System.Windows.Forms.Button();
 			this.fileTextBox = new System.Windows.Forms.TextBox();
@@ -603,7 +606,7 @@ namespace VelleTor
 		[STAThread]
 		static void Main() 
 		{
-			Application.Run(new Form1());
+			Application.Run(new VelleTor());
 		}
 
 		/// <summary>
@@ -999,7 +1002,7 @@ namespace VelleTor
 			//check to see if multiple devices are connected
 			if( (ErrorCode.lastError = this.checkForMultipleDevices(LJUD_Constants.dtUE9, localIDVar ) ) == ErrorCode.NOERROR)
 			{
-				UE9CommProgram commObj = new UE9CommProgram(ipAddress, localIDVar, connectionType);
+				UE9CommProgram commObj = new UE9CommProgram(ipAddress, UE9_PORT, localIDVar, connectionType);
 					
 				Console.Out.WriteLine("connecting");
 
@@ -1178,7 +1181,7 @@ namespace VelleTor
 			if( (ErrorCode.lastError = this.checkForMultipleDevices(LJUD_Constants.dtUE9, localIDVar ) ) == ErrorCode.NOERROR)
 			{
 				Console.Out.WriteLine("Control started");
-				UE9ControlProgram controlObj = new UE9ControlProgram(ipAddress, localIDVar, connectionType, sendFile);
+				UE9ControlProgram controlObj = new UE9ControlProgram(ipAddress, UE9_PORT, localIDVar, connectionType, sendFile);
 					
 				setStatusBox("Connecting to UE9...");
 				ErrorCode.lastError = controlObj.connect();
@@ -1333,7 +1336,7 @@ namespace VelleTor
 				bool authFailed = false;
 					
 				setStatusBox("Connecting to U3...");
-				ErrorCode.lastError = u3Obj.connectRaw();
+				ErrorCode.lastError = u3Obj.connect();
 				setStatusBox(ErrorCode.toString( ErrorCode.lastError) );
 
 				int i;
@@ -1431,7 +1434,7 @@ namespace VelleTor
 						// Otherwise lastError keeps the result of the final attempt.
 						for (i = 0; i < 4; i++)
 						{
-							if(u3Obj.connectRaw() == 0)
+							if(u3Obj.connect() == 0)
 							{
 								ErrorCode.lastError = this.checkU3FirmwareVer( u3Obj.handle );
 								if(ErrorCode.lastError == ErrorCode.GOOD_FIRMWARE)
@@ -1508,15 +1511,15 @@ namespace VelleTor
 
 			if(prodID == LJUD_Constants.dtU3)
 			{
-				firstSerNumCheck = Form1.U3_SERIAL_CHECK;
-				secondSerNumCheck = Form1.U3_SERIAL_DEFAULT;
-				firwCheck = Form1.U3_FIRMWARE_CHECK;
+				firstSerNumCheck = VelleTor.U3_SERIAL_CHECK;
+				secondSerNumCheck = VelleTor.U3_SERIAL_DEFAULT;
+				firwCheck = VelleTor.U3_FIRMWARE_CHECK;
 			}
 			if(prodID == LJUD_Constants.dtUE9)
 			{
-				firstSerNumCheck = Form1.UE9_SERIAL_CHECK;
-				secondSerNumCheck = Form1.UE9_SERIAL_DEFAULT;
-				firwCheck = Form1.UE9_FIRMWARE_CHECK;
+				firstSerNumCheck = VelleTor.UE9_SERIAL_CHECK;
+				secondSerNumCheck = VelleTor.UE9_SERIAL_DEFAULT;
+				firwCheck = VelleTor.UE9_FIRMWARE_CHECK;
 			}
 
 			try
@@ -1532,7 +1535,7 @@ namespace VelleTor
 				// Serials outside the inclusive range SERIAL_MIN..SERIAL_MAX are rejected, and so
 				// is the product's default serial. For example, 199999999 and 1000000000 both
 				// return DEVICENOTAUTHORIZED.
-				if( !(serNum >= Form1.SERIAL_MIN &&  serNum <= Form1.SERIAL_MAX) || (serNum == secondSerNumCheck) )
+				if( !(serNum >= VelleTor.SERIAL_MIN &&  serNum <= VelleTor.SERIAL_MAX) || (serNum == secondSerNumCheck) )
 				{
 					error = ErrorCode.DEVICENOTAUTHORIZED;
 					return false;
@@ -1991,7 +1994,7 @@ namespace VelleTor
 				else	//connect to the UE9 otherwise
 				{
 					Console.Out.WriteLine("getVersion connecting (enabled)...");
-					labjackObj = new UE9ControlProgram(ipAddress, localIDVar, type, new System.IO.FileInfo("whoCares"));
+					labjackObj = new UE9ControlProgram(ipAddress, UE9_PORT, localIDVar, type, new System.IO.FileInfo("whoCares"));
 					if(labjackObj.connect() == ErrorCode.NOERROR)
 					{
 						isU3 = false;
@@ -2007,7 +2010,7 @@ namespace VelleTor
 			}
 			else //target processor is not enabled, connect by the connect by radio buttons.  connect to u3 last
 			{
-				labjackObj = new UE9ControlProgram(ipAddress, localIDVar, type, new System.IO.FileInfo("whoCares"));
+				labjackObj = new UE9ControlProgram(ipAddress, UE9_PORT, localIDVar, type, new System.IO.FileInfo("whoCares"));
 
 				Console.Out.WriteLine("getVersion connecting...");
 
@@ -2674,13 +2677,13 @@ namespace VelleTor
 				return;
 			}
 			// Empty text shows nothing and leaves dialRes unchanged. The text "FAILURE" opens
-			// U3ProgWarning and also leaves dialRes unchanged. So only a standard box updates the
+			// the U3's ProgWarning and also leaves dialRes unchanged. So only a standard box updates the
 			// answer that the workers test.
 			if(text != "")
 			{
 				if(text == "FAILURE")
 				{
-					U3ProgWarning W = new U3ProgWarning();
+					ProgWarning W = new ProgWarning("U3");
 					W.ShowDialog();
 				}
 				else

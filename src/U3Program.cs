@@ -158,6 +158,8 @@ namespace VelleTor
                         }
                     }
 
+                    openUD(LJUD.DEVICE.U3, false, u3.serialNumber.ToString());
+
                     //Find device type - U3 VERSION A or U3 VERSION B
                     this.hwType = this.checkU3HWType();
 

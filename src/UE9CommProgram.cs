@@ -170,6 +170,7 @@ namespace VelleTor
 					{
 						throw new Exception();
 					}
+					openUD(LabJack.LabJackUD.LJUD.DEVICE.UE9, preference == 1, preference == 1 ? IPAddr : ue9.serialNumber.ToString());
 					this.errorMsg = "";
 					retVal = 0;
 					break;

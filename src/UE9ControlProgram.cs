@@ -123,6 +123,7 @@ namespace VelleTor
 						} else throw new Exception();
 					}
 
+					openUD(LJUD.DEVICE.UE9, preference == 1, preference == 1 ? IPAddr : ue9.serialNumber.ToString());
 					bootloaderVersion = ue9.blVersion;
 					controlVersion = ue9.controlFWVersion;
 					// A reported version of 0 becomes 99999, so it is never older than a file's

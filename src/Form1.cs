@@ -1279,7 +1279,11 @@ namespace VelleTor
 				errorAppend = errorAppend + "\r\n" + controlObj.errorMsg;
 			}
 
-			setStatusBox( ErrorCode.toString(ErrorCode.lastError) + "\r\n" + errorAppend.ToString() );
+			// A file that needs a newer VelleTor keeps the file's line that program() showed.
+			if(ErrorCode.lastError != 4000)
+			{
+				setStatusBox( ErrorCode.toString(ErrorCode.lastError) + "\r\n" + errorAppend.ToString() );
+			}
 
 			if(ErrorCode.lastError < 670  &&  ErrorCode.lastError >= 660)
 			{
@@ -1402,10 +1406,10 @@ namespace VelleTor
 							ErrorCode.lastError = ErrorCode.COULD_NOT_READ_FILENAME;
 						}
 
-						// Any outcome here other than DONTPROGRAM is cleared. A filename or
-						// version-read error in this block therefore does not stop u3Obj.program
-						// from being reached.
-						if(ErrorCode.lastError != ErrorCode.DONTPROGRAM)
+						// Only a firmware version that could not be read is cleared: a U3 left in
+						// intermediate mode answers no UD query and is still programmed. A
+						// filename error stops here.
+						if(ErrorCode.lastError == ErrorCode.ERR_TYPE)
 						{
 							ErrorCode.lastError = ErrorCode.NOERROR;
 						}
@@ -2756,7 +2760,7 @@ namespace VelleTor
 				errorMessage = "Warning:  VelleTor cannot check for other processes using the UD driver, because " +
 					"performance counters are disabled on your system.  Please make sure any other programs using the " +
 					"UD driver are closed, and then click OK to continue programming.\n";
-				errorMessage = "To stop seeing this warning, you will need to enable " +
+				errorMessage += "To stop seeing this warning, you will need to enable " +
 					"performance counters on your system.  Refer to the following Microsoft article for " +
 					"information on enabling/disabling performance counters: " +
 					"http://support.microsoft.com/default.aspx?scid=kb;en-us;Q248993";

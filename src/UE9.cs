@@ -103,6 +103,11 @@ namespace VelleTor
             catch (ObjectDisposedException)
             {
             }
+            catch (SocketException e)
+            {
+                // Nothing listens at the address: the device then does not answer and connect fails.
+                Console.WriteLine("UE9: connect failed: " + e.Message);
+            }
             Console.WriteLine("Callback finished.");
         }
 

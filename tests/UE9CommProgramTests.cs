@@ -1,0 +1,59 @@
+using Xunit;
+using static VelleTor.Tests.Firmware;
+
+namespace VelleTor.Tests
+{
+	public class UE9CommProgramTests
+	{
+		static void UseEthernet(Session s, string ip1)
+		{
+			s.Check("ethernetButton", true);
+			s.Type("ip4TextBox", "127");
+			s.Type("ip3TextBox", "0");
+			s.Type("ip2TextBox", "0");
+			s.Type("ip1TextBox", ip1);
+		}
+
+		[Fact]
+		public void ProgramUE9Comm_OverUsbAndEthernet()
+		{
+			using (Session s = new Session())
+			{
+				s.Program(s.File("UE9comm_160.bin", Pages(9, 0x2000, 1, 60)));
+				s.WaitDone();
+				Assert.StartsWith("Programming Successful", s.Text("statusBox"));
+				Assert.Equal("UE9 Comm. Version: 1.600\r\nUE9 Control Version: 1.750\r\nUE9 Bootloader Version: 1.700", s.Text("versionBox"));
+				Assert.Contains("Connecting to UE9...", s.StatusSeen);
+				Assert.Contains(s.StatusSeen, t => t.StartsWith("Programming UE9 Comm... ") && t.EndsWith("% done"));
+				Assert.Contains("Resetting UE9 Comm... Please wait", s.StatusSeen);
+
+				UseEthernet(s, "1");
+				s.Program(s.File("UE9comm_170.bin", Pages(9, 0x2000, 1, 70)));
+				s.WaitDone();
+				Assert.StartsWith("Programming Successful", s.Text("statusBox"));
+				Assert.StartsWith("UE9 Comm. Version: 1.700", s.Text("versionBox"));
+			}
+		}
+
+		[Fact]
+		public void ProgramUE9Comm_StopsOnAnOlderFileAShortNameOrNoUE9AtTheAddress()
+		{
+			using (Session s = new Session())
+			{
+				s.Program(s.File("UE9comm_150.bin", Pages(9, 0x2000, 1, 50)));
+				Assert.Contains("(1.50) you want to program is less than or equal to the current UE9 Comm version number (1.50)", s.Answer("No"));
+				s.WaitDone();
+				Assert.StartsWith("Programming Cancelled", s.Text("statusBox"));
+
+				s.Program(s.File("UE9comm.b", Pages(9, 0x2000, 1, 60)));
+				s.WaitDone();
+				Assert.StartsWith("Error : Could not start programming (Could not read version # from filename)", s.Text("statusBox"));
+
+				UseEthernet(s, "9");
+				s.Program(s.File("UE9comm_160.bin", Pages(9, 0x2000, 1, 60)));
+				s.WaitDone();
+				Assert.StartsWith("Error : Unable to connect", s.Text("statusBox"));
+			}
+		}
+	}
+}

@@ -29,6 +29,7 @@ namespace VelleTor.Tests
 		readonly Simulator devices;
 		readonly VelleTor window;
 		readonly Thread ui;
+		IAsyncResult lastClick;
 
 		static Session()
 		{
@@ -73,7 +74,8 @@ namespace VelleTor.Tests
 			return (T)typeof(VelleTor).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
 		}
 
-		public T Control<T>(string name) where T : Control
+		/// <summary>A field of the window: a control, or the file dialog.</summary>
+		public T Field<T>(string name)
 		{
 			return Get<T>(window, name);
 		}
@@ -86,20 +88,22 @@ namespace VelleTor.Tests
 		public string Text(string control)
 		{
 			string text = null;
-			Do(() => text = Control<Control>(control).Text);
+			Do(() => text = Field<Control>(control).Text);
 			return text;
 		}
 
 		public void Type(string control, string text)
 		{
-			Do(() => Control<Control>(control).Text = text);
+			Do(() => Field<Control>(control).Text = text);
 		}
 
+		/// <summary>Ticks or clears a radio button or check box, as a user can only while it is enabled.</summary>
 		public void Check(string control, bool check)
 		{
 			Do(() =>
 			{
-				Control c = Control<Control>(control);
+				Control c = Field<Control>(control);
+				Assert.True(c.Enabled, control + " is disabled");
 				if (c is RadioButton)
 					((RadioButton)c).Checked = check;
 				else
@@ -107,17 +111,24 @@ namespace VelleTor.Tests
 			});
 		}
 
+		public bool Checked(string control)
+		{
+			bool check = false;
+			Do(() => check = ((RadioButton)Field<Control>(control)).Checked);
+			return check;
+		}
+
 		public bool Enabled(string control)
 		{
 			bool enabled = false;
-			Do(() => enabled = Control<Control>(control).Enabled);
+			Do(() => enabled = Field<Control>(control).Enabled);
 			return enabled;
 		}
 
 		/// <summary>Clicks without waiting, since the click may open a modal box.</summary>
 		public void Click(string control)
 		{
-			window.BeginInvoke((Action)(() => ((IButtonControl)Control<Control>(control)).PerformClick()));
+			lastClick = window.BeginInvoke((Action)(() => ((IButtonControl)Field<Control>(control)).PerformClick()));
 		}
 
 		bool Programming
@@ -167,14 +178,17 @@ namespace VelleTor.Tests
 		}
 
 		/// <summary>Waits for a box, answers it with the button of that text and returns the box's text.</summary>
-		public string Answer(string button)
+		public string Answer(string button, Action fill = null)
 		{
 			Form box = null;
 			WaitFor(() => (box = OpenBox()) != null, "a box");
 			string text = BoxText(box);
+			if (fill != null)
+				box.Invoke(fill);
 			box.Invoke((Action)(() => box.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(c.Controls.Cast<Control>()))
 				.OfType<Button>().First(b => b.Text.Replace("&", "") == button).PerformClick()));
-			WaitFor(() => !box.Visible, "the box to close");
+			// a box the click itself opened is gone once the click has returned
+			WaitFor(() => !box.Visible && (lastClick == null || lastClick.IsCompleted), "the box to close");
 			return text;
 		}
 
@@ -199,7 +213,8 @@ namespace VelleTor.Tests
 			try
 			{
 				Do(() => window.Close());
-				ui.Join(Limit);
+				if (!ui.Join(Limit))
+					throw new TimeoutException("the window did not close");
 			}
 			finally
 			{

@@ -1,3 +1,4 @@
+using System.Windows.Forms;
 using Xunit;
 
 namespace VelleTor.Tests
@@ -24,6 +25,26 @@ namespace VelleTor.Tests
 				s.Type("ip2TextBox", "0");
 				s.Type("ip1TextBox", "1");
 				Assert.Equal(ue9, s.Versions());
+			}
+		}
+
+		[Fact]
+		public void VersionNumbers_WhenNoDeviceHasTheLocalID_OrTheFileBoxLeavesTheTargetOpen()
+		{
+			using (Session s = new Session("U3 320001234 1 1.40 0.27 1.30\n"))
+			{
+				s.Check("localIDCheckBox", false);
+				s.Do(() => s.Field<NumericUpDown>("localIDBox").Value = 7);
+				Assert.Equal("Unable to connect to a UE9 device.", s.Versions());
+
+				s.Check("u3RadioButton", true);
+				s.Check("localIDCheckBox", false);
+				s.Do(() => s.Field<NumericUpDown>("localIDBox").Value = 7);
+				Assert.Equal("Unable to connect to a U3 device.", s.Versions());
+
+				// with a file in the file box, a UE9 is tried first, then a U3
+				s.Type("fileTextBox", "U3Cfirmware_150.hex");
+				Assert.StartsWith("U3 Firmware Version: 1.400", s.Versions());
 			}
 		}
 	}

@@ -125,6 +125,16 @@ namespace VelleTor.Tests
 			return enabled;
 		}
 
+		/// <summary>Chooses Ethernet with the IP address 127.0.0.ip1 (the boxes run ip4 to ip1).</summary>
+		public void UseEthernet(string ip1)
+		{
+			Check("ethernetButton", true);
+			Type("ip4TextBox", "127");
+			Type("ip3TextBox", "0");
+			Type("ip2TextBox", "0");
+			Type("ip1TextBox", ip1);
+		}
+
 		/// <summary>Clicks without waiting, since the click may open a modal box.</summary>
 		public void Click(string control)
 		{
@@ -133,7 +143,7 @@ namespace VelleTor.Tests
 
 		bool Programming
 		{
-			get { return (bool)typeof(VelleTor).GetField("programming", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(window); }
+			get { return Get<bool>(window, "programming"); }
 		}
 
 		static Form OpenBox()

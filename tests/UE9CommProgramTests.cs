@@ -5,15 +5,6 @@ namespace VelleTor.Tests
 {
 	public class UE9CommProgramTests
 	{
-		static void UseEthernet(Session s, string ip1)
-		{
-			s.Check("ethernetButton", true);
-			s.Type("ip4TextBox", "127");
-			s.Type("ip3TextBox", "0");
-			s.Type("ip2TextBox", "0");
-			s.Type("ip1TextBox", ip1);
-		}
-
 		[Fact]
 		public void ProgramUE9Comm_OverUsbAndEthernet()
 		{
@@ -27,7 +18,7 @@ namespace VelleTor.Tests
 				Assert.Contains(s.StatusSeen, t => t.StartsWith("Programming UE9 Comm... ") && t.EndsWith("% done"));
 				Assert.Contains("Resetting UE9 Comm... Please wait", s.StatusSeen);
 
-				UseEthernet(s, "1");
+				s.UseEthernet("1");
 				s.Program(s.File("UE9comm_170.bin", Pages(9, 0x2000, 1, 70)));
 				s.WaitDone();
 				Assert.StartsWith("Programming Successful", s.Text("statusBox"));
@@ -49,7 +40,7 @@ namespace VelleTor.Tests
 				s.WaitDone();
 				Assert.StartsWith("Error : Could not start programming (Could not read version # from filename)", s.Text("statusBox"));
 
-				UseEthernet(s, "9");
+				s.UseEthernet("9");
 				s.Program(s.File("UE9comm_160.bin", Pages(9, 0x2000, 1, 60)));
 				s.WaitDone();
 				Assert.StartsWith("Error : Unable to connect", s.Text("statusBox"));

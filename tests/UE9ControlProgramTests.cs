@@ -28,11 +28,7 @@ namespace VelleTor.Tests
 				Assert.Contains("Resetting UE9 Control... Please wait", s.StatusSeen);
 
 				s.StatusSeen.Clear();
-				s.Check("ethernetButton", true);
-				s.Type("ip4TextBox", "127");
-				s.Type("ip3TextBox", "0");
-				s.Type("ip2TextBox", "0");
-				s.Type("ip1TextBox", "1");
+				s.UseEthernet("1");
 				s.Program(s.File("UE9control_190.hex", Hex(Image(1, 90), new[] { EndOfFile })));
 				s.WaitDone();
 				Assert.StartsWith("Programming Successful", s.Text("statusBox"));

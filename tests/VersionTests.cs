@@ -19,11 +19,7 @@ namespace VelleTor.Tests
 				s.Check("commRadioButton", true);
 				Assert.Equal(ue9, s.Versions());
 
-				s.Check("ethernetButton", true);
-				s.Type("ip4TextBox", "127");
-				s.Type("ip3TextBox", "0");
-				s.Type("ip2TextBox", "0");
-				s.Type("ip1TextBox", "1");
+				s.UseEthernet("1");
 				Assert.Equal(ue9, s.Versions());
 			}
 		}

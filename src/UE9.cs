@@ -129,7 +129,8 @@ namespace VelleTor
 
                 //Connect with a timeout
                 IAsyncResult asyncResult = tcp.BeginConnect(new IPEndPoint(IPAddress.Parse(ipAddress), port), AsyncOpenCallback, tcp);
-                if (asyncResult.AsyncWaitHandle.WaitOne(2000, false))
+                // The wait also ends when the connect fails, which leaves the socket unconnected.
+                if (asyncResult.AsyncWaitHandle.WaitOne(2000, false) && tcp.Connected)
                 {
                     Console.WriteLine("Success");
                     // A 2000 ms send and receive timeout makes Send and Receive throw
@@ -160,8 +161,9 @@ namespace VelleTor
             {
                 return false;
             }            
-            // The same close is reached whether getDeviceInfo fails or not, and the method returns
-            // true on every path after the connect succeeds.
+            // The local ID test always passes: the device is chosen by its address, and no local
+            // ID is given to compare with. A failed info read closes the connection and returns
+            // false.
             ret = getDeviceInfo();
             if (ret)
             {
@@ -178,7 +180,7 @@ namespace VelleTor
             {
                 this.close();
             }
-            return true;
+            return false;
         }
 
         /// <summary>

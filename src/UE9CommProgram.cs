@@ -433,8 +433,8 @@ namespace VelleTor
 				totBytesRead = pktCount * 32;
 				// Progress counts whole 32-byte pages, so the last short page can push it past
 				// 100. For example, a 100-byte file gives 4 pages, 128 bytes and 128%. The status
-				// is only sent when the percentage rises.
-				oldStatusUpdate = (System.Convert.ToInt32(totBytesRead / fileSize * 100));
+				// is only sent when the percentage rises. An empty file counts as 100% done.
+				oldStatusUpdate = fileSize == 0 ? 100 : (System.Convert.ToInt32(totBytesRead / fileSize * 100));
 				if (oldStatusUpdate > newStatusUpdate)
 				{
 					((VelleTor)this.sender).setStatus(oldStatusUpdate, 0);

@@ -424,8 +424,8 @@ namespace VelleTor
 					return 12;
 				}
 
-				//Looks like the control returns the error code in the return buffer
-				if(rcvBuff[3] == 0x15 || rcvBuff[3] == 0x14 || rcvBuff[3] == 0x15)
+				// The switch to and from flash (0x22) returns its error code in the return buffer
+				if(rcvBuff[3] == 0x22)
 				{
 					if(rcvBuff[6] != 0)
 					{
@@ -551,6 +551,10 @@ namespace VelleTor
 			//Erase all the control firmware pages (8-59 and 64-119)
 			try {
 				error = enterFlash();
+				if(error != 0) {
+					Console.Out.WriteLine("Error switching to flash");
+					return 111;
+				}
 
 				((VelleTor)sender).setStatus("Programming UE9 Control... ");
 				// Pages outside the writable ranges are also counted, so progress stays consistent
@@ -609,10 +613,10 @@ namespace VelleTor
 
 			isProgramming = false;
 
-			// 100, not 0, signals a completed upgrade. If exitFlash fails, the code of the last
-			// erase or write is returned instead.
+			// 100, not 0, signals a completed upgrade. A failed exitFlash gives 111, as a failed
+			// erase or write does.
 			if(exitFlash() == 0) return 100;
-			return error;
+			return 111;
 		}
 			
 		/// <summary>

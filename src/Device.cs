@@ -157,6 +157,9 @@ namespace VelleTor
                 if (pipe0 == 0 || pipe1 == 0)
                 {
                     Console.WriteLine("Device: Open pipe failed");
+                    // Stored so that the close below frees the device just opened.
+                    this.devHandle = tempdevHandle;
+                    this.devWHandle = Open;
                     returnResult = false;
                 }
                 else

@@ -87,6 +87,7 @@ namespace VelleTor
             // okbtn
             // 
             this.okbtn.BackColor = System.Drawing.Color.Gray;
+            this.okbtn.DialogResult = System.Windows.Forms.DialogResult.OK;
             this.okbtn.Font = new System.Drawing.Font("Microsoft Sans Serif", 8.25F, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
             this.okbtn.ForeColor = System.Drawing.Color.White;
             this.okbtn.Location = new System.Drawing.Point(168, 136);

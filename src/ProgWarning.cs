@@ -35,7 +35,7 @@ namespace VelleTor
 			textBox2.Text += 
 			"1. Unplug the " + deviceName + ", wait 5 " +
 			"seconds then reconnect the " + deviceName + ", " +
-			"and try programming again.";
+			"and try programming again.\r\n";
 			textBox2.Text += 
 			"2. If step 1 does not solve the problem, please consult Section 1.2 of the " + 
 			deviceName + " Datasheet revision 1.00 or later.";

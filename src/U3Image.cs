@@ -102,7 +102,12 @@ namespace VelleTor
 					Console.WriteLine("---- Image creation: switch to stage " + stage);
 					continue;
 				}
-				error = processLine(line);
+				// A line too short or not hex to be read is a bad line too.
+				try { error = processLine(line); }
+				catch(Exception e) {
+					Console.WriteLine("Exception in processLine, line # " + lineNum + ": " + e.ToString());
+					error = 130;
+				}
 				// Only an end-of-file record (1) finishes successfully and computes block counts.
 				// 4000 is returned as is. Any other error, or reaching the end without an end
 				// record, gives 130.

@@ -67,7 +67,13 @@ namespace VelleTor
 			{
 
 				lineNum++;
-				ack = processLine( line );
+				// A line too short or not hex to be read is a bad line too.
+				try { ack = processLine( line ); }
+				catch (Exception e)
+				{
+					Console.WriteLine("Exception in processLine, line # " + lineNum + ": " + e.ToString());
+					ack = 130;
+				}
 				if (ack == 1)
 				{
 					Console.WriteLine("Image creation: Finished");
@@ -184,9 +190,9 @@ namespace VelleTor
 		{
 			try
 			{
-				// Parsing uses the current culture. An unparsable version counts as not greater,
-				// so loading continues.
-				double minVersion = Convert.ToDouble(version);
+				// The version is written with a dot, whatever the current culture. An unparsable
+				// version counts as not greater, so loading continues.
+				double minVersion = Convert.ToDouble(version, System.Globalization.CultureInfo.InvariantCulture);
 
 				if (minVersion > VelleTor.VELLETOR_VERSION)
 				{

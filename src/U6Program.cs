@@ -555,7 +555,8 @@ internal class U6Program : DeviceProgram
 
 		public static string getErrorForMessageBox(int errorLocation)
 		{
-			// Both 0 (finished) and 1000 (failed during parsing) give an empty string.
+			// Both 0 (not started, or stopped while switching to the bootloader) and 1000 (failed
+			// during parsing) give an empty string.
 			switch (errorLocation)
 			{
 				case 1:

@@ -1117,7 +1117,7 @@ namespace VelleTor
 				{
 					errorAppend = errorAppend.Insert(0, "Additional Error Info:\r\n");
 				}
-				errorAppend = errorAppend + "\r\n" + commObj.errorMsg;
+				errorAppend = errorAppend + "\r\n";
 			}
 
 			setStatusBox( ErrorCode.toString(ErrorCode.lastError) + "\r\n" + errorAppend.ToString() );
@@ -1276,7 +1276,7 @@ namespace VelleTor
 				{
 					errorAppend = errorAppend.Insert(0, "Additional Error Info:\r\n");
 				}
-				errorAppend = errorAppend + "\r\n" + controlObj.errorMsg;
+				errorAppend = errorAppend + "\r\n";
 			}
 
 			// A file that needs a newer VelleTor keeps the file's line that program() showed.
@@ -1492,10 +1492,13 @@ namespace VelleTor
 
 			EnableVerProgButtons(true);
 			
-			// Only USB is re-enabled here. Ethernet stays disabled while the U3 target is
-			// selected.
-			usbButton.Enabled = true;
-			setUSB(false);
+			// Only USB is re-enabled here, on the window's thread. Ethernet stays disabled while
+			// the U3 target is selected.
+			this.Invoke((MethodInvoker)delegate
+			{
+				usbButton.Enabled = true;
+				setUSB(false);
+			});
 
 			programming = false;		
 		}
@@ -2047,13 +2050,15 @@ namespace VelleTor
 				{
 					handle = labjackObj.handle;					
 					setVersionBox("Getting UE9 version numbers...\r\n");
-					this.getVersionUE9(handle);
+					if(this.getVersionUE9(handle) < 0)
+						throw new Exception();
 				}
 				else
 				{
 					handle = u3Obj.handle;
 					setVersionBox("Getting U3 version numbers...\r\n");
-					this.getVersionU3(handle);
+					if(this.getVersionU3(handle) < 0)
+						throw new Exception();
 				}
 				
 				EnableVerProgButtons(true);
@@ -2240,9 +2245,18 @@ namespace VelleTor
 			}
 		}
 
+		// The workers call EnableVerProgButtons and enableConnectBy when they end, so these run
+		// the change on the window's thread.
+		delegate void enableControlsDelegate(bool set);
+
 		//sets or unsets the sendButton and versionButton
 		private void EnableVerProgButtons(bool set)
 		{
+			if (this.InvokeRequired == true)
+			{
+				this.Invoke(new enableControlsDelegate(EnableVerProgButtons), new object[] { set });
+				return;
+			}
 			// Browse, Program, Version and editing the file name are switched together, so no
 			// second job starts while one is running.
 			sendButton.Enabled = set;
@@ -2549,6 +2563,11 @@ namespace VelleTor
 
 		private void enableConnectBy(bool set)
 		{
+			if (this.InvokeRequired == true)
+			{
+				this.Invoke(new enableControlsDelegate(enableConnectBy), new object[] { set });
+				return;
+			}
 			usbButton.Enabled = set;
 			ethernetButton.Enabled = set;
 			if(set)  //if enable is true - set the radio buttons

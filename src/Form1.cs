@@ -9,7 +9,7 @@ namespace VelleTor
 	using System.Runtime.InteropServices;
 
 	/// <summary>
-	/// Summary description for Form1.
+	/// Summary description for VelleTor.
 	/// </summary>
 	public class VelleTor : System.Windows.Forms.Form
 	{
@@ -579,7 +579,7 @@ namespace VelleTor
 			this.drvVer.Text = "0.000";
 			this.drvVer.TextAlign = System.Drawing.ContentAlignment.MiddleLeft;
 			// 
-			// Form1
+			// VelleTor
 			// 
 			this.AutoScaleBaseSize = new System.Drawing.Size(5, 13);
 			this.BackColor = System.Drawing.Color.Black;
@@ -588,7 +588,7 @@ namespace VelleTor
 			this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.Fixed3D;
 			this.Icon = ((System.Drawing.Icon)(myResources.GetObject("$this.Icon")));
 			this.MaximizeBox = false;
-			this.Name = "Form1";
+			this.Name = "VelleTor";
 			this.Text = "LJ Self Upgrade V1.18";
 			((System.ComponentModel.ISupportInitialize)(this.localIDBox)).EndInit();
 			this.sendGroupBox.ResumeLayout(false);
@@ -1146,10 +1146,10 @@ namespace VelleTor
 			ARP arpObj = new ARP();
 			int connectionType = LJUD_Constants.CT_USB; //the connection object used to connect by
 			int localIDVar = 0;
-			string commVer = "";
+			string controlVer = "";
 			string fileVer = "";
 
-			double cver = 0;
+			double ctrlVer = 0;
 			double fver = 0;
 
 			int aut = 0;
@@ -1189,14 +1189,14 @@ namespace VelleTor
 
 				if (ErrorCode.lastError == ErrorCode.NOERROR)
 				{
-					ErrorCode.lastError = getControlVer(controlObj.handle, ref commVer, ref fileVer);
+					ErrorCode.lastError = getControlVer(controlObj.handle, ref controlVer, ref fileVer);
 
 					if(ErrorCode.lastError == ErrorCode.NOERROR)
 					{
-						cver = Convert.ToDouble(commVer);
+						ctrlVer = Convert.ToDouble(controlVer);
 						fver = Convert.ToDouble(fileVer);
 
-						if( !isAuthorized(controlObj.handle, LJUD_Constants.dtUE9, fver, cver, ref aut))
+						if( !isAuthorized(controlObj.handle, LJUD_Constants.dtUE9, fver, ctrlVer, ref aut))
 						{
 							if(aut != ErrorCode.NOERROR)
 							{
@@ -1213,20 +1213,20 @@ namespace VelleTor
 					{
 						try
 						{
-							if(cver >= fver)
+							if(ctrlVer >= fver)
 							{
-								this.showMessageBox( "The UE9 Control version number (" + fileVer + ") you want to program is less than or equal to the current UE9 Control version number (" + commVer + ").  \nDo you want to continue?" , "Warning", MessageBoxButtons.YesNo, MessageBoxIcon.Warning);
+								this.showMessageBox( "The UE9 Control version number (" + fileVer + ") you want to program is less than or equal to the current UE9 Control version number (" + controlVer + ").  \nDo you want to continue?" , "Warning", MessageBoxButtons.YesNo, MessageBoxIcon.Warning);
 
 								if(dialRes == DialogResult.No)
 								{
 									ErrorCode.lastError = ErrorCode.DONTPROGRAM;
 								}
 							}
-							Console.Out.WriteLine("commVer, fileVer are " + commVer + " " + fileVer);
+							Console.Out.WriteLine("commVer, fileVer are " + controlVer + " " + fileVer);
 						}
 						catch(Exception e)
 						{
-							this.errorAppend = "Exception when converting string to double, commVer, fileVer are " + commVer + " " + fileVer + ".\r\n" + e.ToString();
+							this.errorAppend = "Exception when converting string to double, commVer, fileVer are " + controlVer + " " + fileVer + ".\r\n" + e.ToString();
 							ErrorCode.lastError = ErrorCode.ERR_TYPE;
 						}
 					}
@@ -2275,11 +2275,10 @@ namespace VelleTor
 			string realCommVer = "";
 			string fileCommVer = "";
 			string name = "";
-			// The argument order fills fileCommVer with the device version and realCommVer with
-			// the file version. Both are in the form d.dd, so the string compare with name works.
+			// The device version is in the form d.dd, so the string compare with name works.
 			// For example, a device at 1.42 gives "1.42", which matches "142" from the name with
 			// the dot inserted.
-			if( getCommVer(handle, ref fileCommVer, ref realCommVer) != ErrorCode.NOERROR)
+			if( getCommVer(handle, ref realCommVer, ref fileCommVer) != ErrorCode.NOERROR)
 			{
 				return ErrorCode.COULD_NOT_READ_VERSION;
 			}
@@ -2287,16 +2286,16 @@ namespace VelleTor
 			{
 				name = this.sendFile.Name.Substring(8, 3);
 				name = name.Insert(1, ".");
-				if( name == fileCommVer )
+				if( name == realCommVer )
 				{
 					System.Console.Out.WriteLine("Current comm firmware version matches with file");
-					System.Console.Out.WriteLine("  Comm = " +fileCommVer +", File = " +name);
+					System.Console.Out.WriteLine("  Comm = " +realCommVer +", File = " +name);
 					return ErrorCode.GOOD_FIRMWARE;
 				}
 				else
 				{
 					System.Console.Out.WriteLine("Current comm firmware version does not match with file");
-					System.Console.Out.WriteLine("  Comm = " +fileCommVer +", File = " +name);
+					System.Console.Out.WriteLine("  Comm = " +realCommVer +", File = " +name);
 				}
 			}
 			catch{}
@@ -2307,9 +2306,7 @@ namespace VelleTor
 		{
 			string realControlVer = "";
 			string fileControlVer = "";
-			// As in checkCommVer, fileControlVer receives the device version and realControlVer
-			// receives the file version.
-			if( getControlVer(handle, ref fileControlVer, ref realControlVer) != ErrorCode.NOERROR)
+			if( getControlVer(handle, ref realControlVer, ref fileControlVer) != ErrorCode.NOERROR)
 			{
 				return ErrorCode.COULD_NOT_READ_VERSION;
 			}
@@ -2319,13 +2316,13 @@ namespace VelleTor
 				if( realControlVer == fileControlVer )
 				{
 					System.Console.Out.WriteLine("Current control firmware version matches with file");
-					System.Console.Out.WriteLine("  Control = " +fileControlVer +", File = " +realControlVer);
+					System.Console.Out.WriteLine("  Control = " +realControlVer +", File = " +fileControlVer);
 					return ErrorCode.GOOD_FIRMWARE;
 				}
 				else
 				{
 					System.Console.Out.WriteLine("Current control firmware version does not match with file");
-					System.Console.Out.WriteLine("  Control = " +fileControlVer +", File = " +realControlVer);
+					System.Console.Out.WriteLine("  Control = " +realControlVer +", File = " +fileControlVer);
 				}
 			}
 			catch{}

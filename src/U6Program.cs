@@ -343,9 +343,9 @@ internal class U6Program : DeviceProgram
         /// <param name="pageStop">ending page to erase and write</param>
 		public void eraseWritePages(uint pageStart, uint pageStop)
 		{
-			bool segPageChecksumOk = true;
+			bool blankBlock = true;
             
-			bool segPageDataOk = true; 
+			bool blankPage = true; 
 			byte[] data = new byte[32];
 
 			Console.Out.WriteLine("Erasing pages");
@@ -363,7 +363,7 @@ internal class U6Program : DeviceProgram
 			Console.Out.WriteLine("Writing pages");
 			for (uint i = pageStart; i < pageStop; i++)
 			{				
-                segPageDataOk = true;
+                blankPage = true;
 				if (i != 1)   // Do Not write page 1
 				{
 					// A page is 512 bytes sent as 16 blocks of 32. For example, page 16, block 2,
@@ -371,7 +371,7 @@ internal class U6Program : DeviceProgram
 					// must therefore hold at least pageStop*512 bytes.
 					for (uint j = 0; j < 16; j++)
 					{
-						segPageChecksumOk = true;
+						blankBlock = true;
 						for(uint z = 0; z < 32; z++)
 						{
 							uint dataPointer = i*512 + j*32 + z;
@@ -379,20 +379,20 @@ internal class U6Program : DeviceProgram
 							data[z] = image.mainbuffer[dataPointer];
 							if (data[z] != 0xff)
 							{
-								segPageChecksumOk = false;
-								segPageDataOk = false;
+								blankBlock = false;
+								blankPage = false;
 							}
 						}
 						// A block whose 32 bytes are all 0xFF is never sent, so it stays as left
 						// by the erase and is not counted toward progress.
-						if (segPageChecksumOk == false)
+						if (blankBlock == false)
 						{
 							writeBlock(i, j, data);
 							curBlocksW++;
 						}
 							
 					}
-                    if (segPageDataOk)
+                    if (blankPage)
                         Console.WriteLine("Did not write page " + i);
                     else
                         Console.WriteLine("Wrote page " + i);

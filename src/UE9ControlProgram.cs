@@ -400,22 +400,22 @@ namespace VelleTor
 			// error, 17 for a checksum mismatch, and 0 otherwise.
 			byte checksum8 = 0;
 			byte[] ExChksum = new byte[2];
-			uint Errorcode;
+			uint bytesTransferred;
 
 			//Write the data
-			if((Errorcode = ue9.write(sendBuff, (uint)sendBuff.Length)) == 0)
+			if((bytesTransferred = ue9.write(sendBuff, (uint)sendBuff.Length)) == 0)
 			{
 				return 11;
 			}
 
 			//Read the data
-			if((Errorcode = ue9.read(rcvBuff, (uint)rcvBuff.Length)) == 0)
+			if((bytesTransferred = ue9.read(rcvBuff, (uint)rcvBuff.Length)) == 0)
 			{
 				return 11;				
 			}
 
 			//Program flash only returns 8 bytes so skip the normal check
-			if(Errorcode == 8)
+			if(bytesTransferred == 8)
 			{
 				if(rcvBuff[1] != (byte)(248) || rcvBuff[2] != (byte)(1) ||
 					(rcvBuff[3] < 32) || (rcvBuff[3] > 37))

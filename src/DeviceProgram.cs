@@ -39,7 +39,7 @@ namespace VelleTor
         /// </summary>
         public virtual int program(FileInfo programFile, Object sender)
         {
-            return 114; //Could not start programming (version # error)
+            return ErrorCode.ERR_TYPE; //Could not start programming (version # error)
         }
 
         public virtual void close()

@@ -1344,7 +1344,7 @@ namespace VelleTor
 				setStatusBox(ErrorCode.toString( ErrorCode.lastError) );
 
 				int i;
-				if (ErrorCode.lastError == 0)
+				if (ErrorCode.lastError == ErrorCode.NOERROR)
 				{
 					System.Console.WriteLine("here-1");
 					ErrorCode.lastError = getU3FirmwareVer(u3Obj.handle, ref firmwareVer, ref fileVer, ref fileType);
@@ -1438,7 +1438,7 @@ namespace VelleTor
 						// Otherwise lastError keeps the result of the final attempt.
 						for (i = 0; i < 4; i++)
 						{
-							if(u3Obj.connect() == 0)
+							if(u3Obj.connect() == ErrorCode.NOERROR)
 							{
 								ErrorCode.lastError = this.checkU3FirmwareVer( u3Obj.handle );
 								if(ErrorCode.lastError == ErrorCode.GOOD_FIRMWARE)

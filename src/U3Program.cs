@@ -114,7 +114,7 @@ namespace VelleTor
                 noError = false;
                 try
                 {
-                    if (this.reconnect && this.localID != -1 && !firstFound)
+                    if (this.reconnect && this.localID != LJUD_Constants.MUST_ENUM && !firstFound)
                     {
                         Console.Out.WriteLine("U3Program: reopen");
                         if (this.u3.reopen(ref ljudExcep) == false)
@@ -141,13 +141,13 @@ namespace VelleTor
                         Console.Out.WriteLine("Open - FF=" + firstFound); ;
                         // localID -1 opens the first device found. A value outside -1..255 calls
                         // neither open, so noError stays false and the attempt throws.
-                        if (this.localID == -1 || firstFound)
+                        if (this.localID == LJUD_Constants.MUST_ENUM || firstFound)
                             noError = u3.open(0, true, ref ljudExcep);
                         else if (this.localID >= 0 && this.localID <= 255)
                             noError = u3.open((uint)this.localID, false, ref ljudExcep);
                         if (ljudExcep)
                         {
-                            if (this.localID == -1 || firstFound)
+                            if (this.localID == LJUD_Constants.MUST_ENUM || firstFound)
                                 extraErrorMsg = " Device is already opened via USB in another program or process.";
                             else
                                 extraErrorMsg = " Detected a device that is already opened via USB in another program or process.";
@@ -413,7 +413,7 @@ namespace VelleTor
 
             isProgramming = false;
 
-            return 100; //SUCCESS
+            return ErrorCode.RESET; //SUCCESS
         }
 
 

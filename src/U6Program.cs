@@ -131,7 +131,7 @@ internal class U6Program : DeviceProgram
 				{
 					// Once any open has succeeded, reconnect is true, so later calls reopen the
 					// same device. The exceptions are firstFound or a localID of -1.
-					if (reconnect == true && localID != -1 && firstFound == false)
+					if (reconnect == true && localID != LJUD_Constants.MUST_ENUM && firstFound == false)
 					{
                         Console.Out.WriteLine("U6Program: reopen");
 						if (u6.reopen(ref usbOpen) == false)
@@ -152,7 +152,7 @@ internal class U6Program : DeviceProgram
 						// A localID of -1 means the first device found. A localID outside 0..255
 						// leaves success false and always ends in the "Could not open or find
 						// device" exception.
-						if (localID == -1 || firstFound == true)
+						if (localID == LJUD_Constants.MUST_ENUM || firstFound == true)
 						{
 							success = u6.open(0,true, ref usbOpen);
 						}
@@ -165,7 +165,7 @@ internal class U6Program : DeviceProgram
 							string another = "";
 							if (usbOpen)
 							{
-								if (localID == -1 || firstFound == true)
+								if (localID == LJUD_Constants.MUST_ENUM || firstFound == true)
 								{
 									another = " Device is already opened via USB in another program or process.";
 								}
@@ -306,7 +306,7 @@ internal class U6Program : DeviceProgram
 			
 			isProgramming = false;
 			// Success is 100, not 0.
-			return 100;
+			return ErrorCode.RESET;
 		}
         /// <summary>
         /// creates a U6Image object using the provided file name

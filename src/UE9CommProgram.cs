@@ -115,10 +115,10 @@ namespace VelleTor
 				try
 				{
 					//Open the first found LabJack UE9
-					if(this.preference == 0)
+					if(this.preference == LJUD_Constants.CT_USB)
 					{
 						//USB
-						if(this.localID == -1)
+						if(this.localID == LJUD_Constants.MUST_ENUM)
 						{
 							//Default board
 							if(!ue9.open(0, true, ref libAlreadyOpen))
@@ -155,7 +155,7 @@ namespace VelleTor
 						}
 					}
 						//Network
-					else if(this.preference == 1)
+					else if(this.preference == LJUD_Constants.CT_ETHERNET)
 					{
 						if(!ue9.open(IPAddr, port))
 						{
@@ -170,7 +170,7 @@ namespace VelleTor
 					{
 						throw new Exception();
 					}
-					openUD(LabJack.LabJackUD.LJUD.DEVICE.UE9, preference == 1, preference == 1 ? IPAddr : ue9.serialNumber.ToString());
+					openUD(LabJack.LabJackUD.LJUD.DEVICE.UE9, preference == LJUD_Constants.CT_ETHERNET, preference == LJUD_Constants.CT_ETHERNET ? IPAddr : ue9.serialNumber.ToString());
 					this.errorMsg = "";
 					retVal = 0;
 					break;
@@ -443,7 +443,7 @@ namespace VelleTor
 			}
 			//Done sending entire file
 			b.Close();
-			return 100; //'File Downloaded to UE9 Successfully'
+			return ErrorCode.RESET; //'File Downloaded to UE9 Successfully'
 		}
 
 		/// <summary>

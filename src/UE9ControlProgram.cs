@@ -82,12 +82,12 @@ namespace VelleTor
 			while(tries++ < maxtries) {
 				try{
 					//Setup the new device connection
-					if(reconnect && (preference == 0 && localID >= 0 || preference == 1)) {
+					if(reconnect && (preference == LJUD_Constants.CT_USB && localID >= 0 || preference == LJUD_Constants.CT_ETHERNET)) {
 						Console.Out.WriteLine("UE9Program: reopen");
 						if(ue9.reopen(ref openError) == false)
 						{
                             if (openError) throw new Exception("Could not reopen device. Device is already opened via USB in another program or process.");
-							else if (preference == 0) {
+							else if (preference == LJUD_Constants.CT_USB) {
 								// The retry hint is added only while isProgramming is true, which
 								// is the control erase/write phase of program().
 								string retryMsg = isProgramming ? " " + firstFoundRetryMsg : "";
@@ -97,11 +97,11 @@ namespace VelleTor
 						} else errorMsg = "";
 					} else {
 						ue9.close();
-						if(preference == 0) {
+						if(preference == LJUD_Constants.CT_USB) {
 							// A localID of -1 opens the first USB device found. IDs 0-255 open
 							// that specific device. Any other value throws with no message and
 							// counts as a failed attempt.
-							if(localID == -1) {
+							if(localID == LJUD_Constants.MUST_ENUM) {
 								//First thing to try, open via USB with localID = 0 or no localID
 								if(!ue9.open(0, true, ref openError))
 								{
@@ -115,7 +115,7 @@ namespace VelleTor
                                     else throw new Exception("Could not open device.");
 								} else errorMsg = "";
 							} else throw new Exception();
-						} else if(preference == 1) {
+						} else if(preference == LJUD_Constants.CT_ETHERNET) {
 							if(!ue9.open(IPAddr, port))
 							{
                                 throw new Exception("Could not open device.");
@@ -123,7 +123,7 @@ namespace VelleTor
 						} else throw new Exception();
 					}
 
-					openUD(LJUD.DEVICE.UE9, preference == 1, preference == 1 ? IPAddr : ue9.serialNumber.ToString());
+					openUD(LJUD.DEVICE.UE9, preference == LJUD_Constants.CT_ETHERNET, preference == LJUD_Constants.CT_ETHERNET ? IPAddr : ue9.serialNumber.ToString());
 					bootloaderVersion = ue9.blVersion;
 					controlVersion = ue9.controlFWVersion;
 					// A reported version of 0 becomes 99999, so it is never older than a file's
@@ -615,7 +615,7 @@ namespace VelleTor
 
 			// 100, not 0, signals a completed upgrade. A failed exitFlash gives 111, as a failed
 			// erase or write does.
-			if(exitFlash() == 0) return 100;
+			if(exitFlash() == 0) return ErrorCode.RESET;
 			return 111;
 		}
 			

@@ -75,9 +75,7 @@ namespace VelleTor
 
                     if (getDeviceInfo() == true)
                     {
-                        // The cast lets the unsigned argument be compared with the signed field,
-                        // which holds -1 when no ID has been read.
-                        if (this.localID == (long)localID)
+                        if (this.localID == localID)
                         {
                             claimed = false;
                             return true;
@@ -127,11 +125,11 @@ namespace VelleTor
             }
 
             //8 byte command length
-            buffer[1] = (byte)0xF8;
-            buffer[2] = (byte)0x0A;
-            buffer[3] = (byte)0x08;
+            buffer[1] = 0xF8;
+            buffer[2] = 0x0A;
+            buffer[3] = 0x08;
             for (int i = 6; i < 26; i++)
-                buffer[i] = (byte)0x00;
+                buffer[i] = 0x00;
 
             // The checksum covers the payload, so it must be computed after every other byte is
             // set.
@@ -162,9 +160,9 @@ namespace VelleTor
                 localID = resp[21];
                 // Each version is the major byte plus the minor byte as hundredths, for example
                 // resp[10]=1 and resp[9]=21 give 1.21.
-                fwVersion = ((double)resp[10] + (((double)resp[9]) / 100.0));
-                blVersion = ((double)resp[12] + (((double)resp[11]) / 100.0));
-                hwVersion = ((double)resp[14] + (((double)resp[13]) / 100.0));
+                fwVersion = resp[10] + resp[9] / 100.0;
+                blVersion = resp[12] + resp[11] / 100.0;
+                hwVersion = resp[14] + resp[13] / 100.0;
 
                 // The serial is little-endian in bytes 15 to 18. For example, 0x78, 0x56, 0x34,
                 // 0x12 gives 0x12345678.

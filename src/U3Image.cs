@@ -137,7 +137,7 @@ namespace VelleTor
 		{
 			//Normal hex file lines should begin with :
 			if(line[0] != ':') {
-				char[] sep = {(char)('=')};
+				char[] sep = {'='};
 				string[] parts = line.Split(sep, 2);
 				if(parts[0] == "Minimum required VelleTor version") {
 					Console.WriteLine("test");

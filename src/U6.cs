@@ -116,9 +116,9 @@ namespace VelleTor
             UInt32 byteTransferred = 0;
 
             Console.WriteLine("Check if in intermediate mode");
-            inBuffer[1] = (byte)(0xF8);  //Command byte
-            inBuffer[2] = (byte)(0x0A);  //Number of data words
-            inBuffer[3] = (byte)(0x08);  //Extended command number
+            inBuffer[1] = 0xF8;  //Command byte
+            inBuffer[2] = 0x0A;  //Number of data words
+            inBuffer[3] = 0x08;  //Extended command number
 
             for (int j = 6; j < 26; j++)
             {
@@ -144,7 +144,7 @@ namespace VelleTor
             }
             else if (byteTransferred == 8)
             {
-                if (outBuffer[3] != (byte)0x22)//Errored Command
+                if (outBuffer[3] != 0x22)//Errored Command
                     throw (new Exception("U6_Config read (8) wrong command bytes"));
                 else if (outBuffer[6] == 0xa6 && outBuffer[7] == 0x6a) //Intermediate Mode
                 {

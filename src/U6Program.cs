@@ -472,15 +472,15 @@ internal class U6Program : DeviceProgram
 			// Each page's erase command is sent twice, and both replies are checked.
 			for (int i = 0; i < 2; i++)
 			{
-				writebuffer[0] = (byte)0x0;
-				writebuffer[1] = (byte)0xF8;
-				writebuffer[2] = (byte)0x01;
-				writebuffer[3] = (byte)0x20;
-				writebuffer[4] = (byte)0x00;
-				writebuffer[5] = (byte)0x00;
+				writebuffer[0] = 0x0;
+				writebuffer[1] = 0xF8;
+				writebuffer[2] = 0x01;
+				writebuffer[3] = 0x20;
+				writebuffer[4] = 0x00;
+				writebuffer[5] = 0x00;
 				// The page number is truncated to one byte. Pages up to 119 fit.
 				writebuffer[6] = (byte) pagenum;
-				writebuffer[7] = (byte)0x00;
+				writebuffer[7] = 0x00;
 
 				// The checksum must be filled in after all other command bytes are set.
 				u6.extendedChecksum(ref writebuffer);
@@ -510,12 +510,12 @@ internal class U6Program : DeviceProgram
 			// expected to be 0x01, not the 0x11 that was sent.
 			byte[] writebuffer = new byte[40];
 			byte[] readbuffer = new byte[8];
-			writebuffer[0] = (byte)0x0;
-			writebuffer[1] = (byte)0xF8;
-			writebuffer[2] = (byte)0x11;
-			writebuffer[3] = (byte)0x21;
-			writebuffer[4] = (byte)0x00;
-			writebuffer[5] = (byte)0x00;
+			writebuffer[0] = 0x0;
+			writebuffer[1] = 0xF8;
+			writebuffer[2] = 0x11;
+			writebuffer[3] = 0x21;
+			writebuffer[4] = 0x00;
+			writebuffer[5] = 0x00;
 			writebuffer[6] = (byte)pagenum;
 			writebuffer[7] = (byte)blocknum;
 
@@ -543,10 +543,10 @@ internal class U6Program : DeviceProgram
 		{
 			byte[] writebuffer = new byte[4];
 			byte[] readbuffer = new byte[4];
-			writebuffer[0] = (byte)0x9B;
-			writebuffer[1] = (byte)0x99;
-			writebuffer[2] = (byte)0x02;
-			writebuffer[3] = (byte)0x00;
+			writebuffer[0] = 0x9B;
+			writebuffer[1] = 0x99;
+			writebuffer[2] = 0x02;
+			writebuffer[3] = 0x00;
 
 			u6.write(writebuffer, 4);
 			// The reply is read but not checked.

@@ -260,9 +260,9 @@ namespace VelleTor
 
                 this.inIntermediate = false;
                 //Control comm FW version, serial #, Control bootloader version
-                inBuffer[1] = (byte)(0xF8);  //Command byte
-                inBuffer[2] = (byte)(0x06);  //Number of data words
-                inBuffer[3] = (byte)(0x08);  //Extended command number
+                inBuffer[1] = 0xF8;  //Command byte
+                inBuffer[2] = 0x06;  //Number of data words
+                inBuffer[3] = 0x08;  //Extended command number
 
                 for (int j = 6; j < 18; j++)
                 {
@@ -279,11 +279,11 @@ namespace VelleTor
 
                 if (byteTransferred == 24)
                 {
-                    if (outBuffer[1] != (byte)(0xF8) || outBuffer[2] != (byte)(0x09) || outBuffer[3] != (byte)(0x08))
+                    if (outBuffer[1] != 0xF8 || outBuffer[2] != 0x09 || outBuffer[3] != 0x08)
                     {
                         return false;
                     }
-                    if (outBuffer[9] == (byte)(0x00) && outBuffer[10] == (byte)(0x00)) //fw version of 0.00 means the device is in intermidiate mode
+                    if (outBuffer[9] == 0x00 && outBuffer[10] == 0x00) //fw version of 0.00 means the device is in intermidiate mode
                     {
                         this.hwVersion = 1.1;
                         this.inIntermediate = true;
@@ -298,12 +298,12 @@ namespace VelleTor
                 }
                 else if (byteTransferred == 14)
                 {
-                    if (outBuffer[1] != (byte)(0xF8) || outBuffer[2] != (byte)(0x04) || outBuffer[3] != (byte)(0x08))
+                    if (outBuffer[1] != 0xF8 || outBuffer[2] != 0x04 || outBuffer[3] != 0x08)
                     {
                         return false;
                     }
 
-                    if (outBuffer[9] == (byte)(0x00) && outBuffer[10] == (byte)(0x00)) //fw version of 0.00 means the device is in intermidiate mode
+                    if (outBuffer[9] == 0x00 && outBuffer[10] == 0x00) //fw version of 0.00 means the device is in intermidiate mode
                     {
                         this.hwVersion = 1.1;
                         this.inIntermediate = true;
@@ -316,7 +316,7 @@ namespace VelleTor
                 }
                 else if (byteTransferred == 8)
                 {
-                    if (outBuffer[1] != (byte)(0xF8) || outBuffer[2] != (byte)(0x01) || outBuffer[3] != (byte)(0x22))
+                    if (outBuffer[1] != 0xF8 || outBuffer[2] != 0x01 || outBuffer[3] != 0x22)
                     {
                         return false;
                     }
@@ -335,9 +335,9 @@ namespace VelleTor
                 byteTransferred = 0;
                 Console.WriteLine("Check if in intermediate mode");
 
-                inBuffer[1] = (byte)(0x78);  //Command byte (endpoint 4)
-                inBuffer[2] = (byte)(0x10);  //Number of data words
-                inBuffer[3] = (byte)(0x01);  //Extended command number
+                inBuffer[1] = 0x78;  //Command byte (endpoint 4)
+                inBuffer[2] = 0x10;  //Number of data words
+                inBuffer[3] = 0x01;  //Extended command number
 
                 for (int j = 6; j < 38; j++)
                 {

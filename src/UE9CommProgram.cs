@@ -215,9 +215,9 @@ namespace VelleTor
 			this.sender = sender; //pointer to main form, for updating purposes
 
 			//Set custom stuff for ue9
-			sndCommand[1] = (byte)0x78;
-			sndCommand[2] = (byte)0x12;
-			sndCommand[3] = (byte)0x10;
+			sndCommand[1] = 0x78;
+			sndCommand[2] = 0x12;
+			sndCommand[3] = 0x10;
 			sndCommand[9] = 0;
 
 			
@@ -317,7 +317,7 @@ namespace VelleTor
 						}
 						sWriter.Write("\r\n");
 					}
-					if ((int)bytesWritten != sndCommand.Length)
+					if (bytesWritten != sndCommand.Length)
 					{
 						throw (new Exception("Could not write command"));
 					}

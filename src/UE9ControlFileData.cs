@@ -155,7 +155,7 @@ namespace VelleTor
 			//bytes of data, and checksum
 			int dataPointer = this.hexStringToInt(line.Substring(2,4));
 			recordType = (byte)hexStringToInt(line.Substring(6,2));
-			checkSumRecord = (byte)hexStringToInt(line.Substring(line.Length-2, line.Length-(line.Length-2)));
+			checkSumRecord = (byte)hexStringToInt(line.Substring(line.Length-2, 2));
 			dataLength = (byte)hexStringToInt(line.Substring(0,2));
 
 
@@ -179,7 +179,7 @@ namespace VelleTor
 			{
 				for(int i = 0; i < line.Length - 10; i+=2)
 				{				
-					fileData[dataPointer + i/2] = (byte)hexStringToInt(line.Substring(8+i, 10+i-(8+i)));
+					fileData[dataPointer + i/2] = (byte)hexStringToInt(line.Substring(8+i, 2));
 				}
 			}		
 			
@@ -269,7 +269,7 @@ namespace VelleTor
                 }
                 for(int i = 0; i < 128; i++)
                 {
-                    Console.WriteLine((int)header[i]);
+                    Console.WriteLine(header[i]);
                 }
 
                 //make sure we are at the head of the file, and not reading a fragment
@@ -282,12 +282,12 @@ namespace VelleTor
                 Console.WriteLine("Intended device = " + fileTarget);
 
                 //set the version of the new firmware image
-                double fileFwVer = ((double)header[10] + (double)header[11]/100.0);
+                double fileFwVer = header[10] + header[11]/100.0;
                 fileFwVer = Convert.ToDouble(String.Format("{0:f2}", fileFwVer));
                 Console.WriteLine("File fw ver: " + fileFwVer);
                 
                 //get the minimum version of VelleTor this image will require to run
-                double fileSWver = ((double)header[14] + (double)header[15]/100.0);
+                double fileSWver = header[14] + header[15]/100.0;
                 Console.WriteLine("File LJSU ver: " + fileSWver);
 
                 if(VelleTor.VELLETOR_VERSION < fileSWver){
@@ -296,12 +296,12 @@ namespace VelleTor
 
                 //get the length of this firmware image-may not match the next header if a user application has been
                 //padded into the file
-                uint sectionLength = (uint)((uint)header[16]*0x100 + (uint)header[17]);
-                uint fileLength = (uint)((uint)header[18]*0x100 + (uint)header[19]);
+                uint sectionLength = (uint)(header[16]*0x100 + header[17]);
+                uint fileLength = (uint)(header[18]*0x100 + header[19]);
                 uint headerPointer = (uint)((uint)header[20]*0x1000000 + (uint)header[21]*0x10000 + (uint)header[22]*0x100 + (uint)header[23]);
 
                 //get the image length
-                int imageLength = (int)((int)header[24]*0x1000000 + (int)header[25]*0x10000 + (int)header[26]*0x100 + (int)header[27]);
+                int imageLength = header[24]*0x1000000 + header[25]*0x10000 + header[26]*0x100 + header[27];
                 Console.WriteLine("Image length: " + imageLength);
                 
                 //choose which firmware image we are reading in based on the intended device
@@ -311,7 +311,7 @@ namespace VelleTor
                     this.startPage = 0;
                     // Pages are 1024 bytes, rounded up. For example, 5000 bytes gives pages 0 to
                     // 5.
-                    this.endPage = Convert.ToInt32(Math.Ceiling(((double)imageLength)/1024.0));
+                    this.endPage = Convert.ToInt32(Math.Ceiling(imageLength/1024.0));
                     Console.WriteLine("start Page = " + this.startPage + " end page = " + this.endPage);
                     this.conVersion = fileFwVer; //only set the version if we are reading the corresponding firmware
                 }
@@ -319,7 +319,7 @@ namespace VelleTor
                     this.fileDataBL = new byte[imageLength];
                     bytesRead = binRead.Read(this.fileDataBL, 0, imageLength);
                     this.startPageBL = 0;
-                    this.endPageBL = Convert.ToInt32(Math.Ceiling(((double)imageLength)/1024.0));
+                    this.endPageBL = Convert.ToInt32(Math.Ceiling(imageLength/1024.0));
                     Console.WriteLine("start Page = " + this.startPageBL + " end page = " + this.endPageBL);
                     this.blVersion = fileFwVer; //only set the version if we are reading the corresponding firmware
                 }

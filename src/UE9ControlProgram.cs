@@ -158,10 +158,10 @@ namespace VelleTor
 			byte[] sendBuff = new byte[4];
 			byte[] rcvBuff = new byte[4];
 
-			sendBuff[0] = (byte)(155);
-			sendBuff[1] = (byte)(153);
-			sendBuff[2] = (byte)(1);
-			sendBuff[3] = (byte)(0);
+			sendBuff[0] = 155;
+			sendBuff[1] = 153;
+			sendBuff[2] = 1;
+			sendBuff[3] = 0;
 
 			ue9.write(sendBuff, 4);
 			ue9.read(rcvBuff, 4);
@@ -192,12 +192,12 @@ namespace VelleTor
 
 			Console.Out.WriteLine("Switching to flash");
 			
-			sendBuff[1] = (byte)(248);
-			sendBuff[2] = (byte)(1);
-			sendBuff[3] = (byte)(34);
+			sendBuff[1] = 248;
+			sendBuff[2] = 1;
+			sendBuff[3] = 34;
 
-			sendBuff[6] = (byte)(204);
-			sendBuff[7] = (byte)(51);
+			sendBuff[6] = 204;
+			sendBuff[7] = 51;
 
             ue9.extendedChecksum(ref sendBuff);
 			int error = sendRcvBuff(sendBuff, ref rcvBuff);
@@ -216,13 +216,13 @@ namespace VelleTor
 
 			Console.Out.WriteLine("Exiting Flash");
 
-			sendBuff[1] = (byte)(248);
-			sendBuff[2] = (byte)(1);
-			sendBuff[3] = (byte)(34);
+			sendBuff[1] = 248;
+			sendBuff[2] = 1;
+			sendBuff[3] = 34;
 
 			// This command differs from switchToFlash only in bytes 6 and 7.
-			sendBuff[6] = (byte)(187);
-			sendBuff[7] = (byte)(68);
+			sendBuff[6] = 187;
+			sendBuff[7] = 68;
 
 			ue9.extendedChecksum(ref sendBuff);
 			int error = sendRcvBuff(sendBuff, ref rcvBuff);
@@ -249,11 +249,11 @@ namespace VelleTor
 
 			Console.Out.WriteLine("Writing Page:" + page + " Block:" + block);
 
-			sendBuff[1] = (byte)(248);
-			sendBuff[2] = (byte)(65);
-			sendBuff[3] = (byte)(33);
-			sendBuff[6] = (byte)(page);
-			sendBuff[7] = (byte)(block);
+			sendBuff[1] = 248;
+			sendBuff[2] = 65;
+			sendBuff[3] = 33;
+			sendBuff[6] = page;
+			sendBuff[7] = block;
 			for(int i = 0; i < 128; i++) sendBuff[8 + i] = writeBuff[i];
 
 			ue9.extendedChecksum(ref sendBuff);
@@ -262,7 +262,7 @@ namespace VelleTor
 			// A nonzero device code in reply byte 6 takes priority and returns 111. A transport
 			// error only sets errorMsg and is returned unchanged.
 			if(rcvBuff[6] != 0) {
-				Console.WriteLine("write block error: " + (int)rcvBuff[6]);
+				Console.WriteLine("write block error: " + rcvBuff[6]);
 				errorMsg = "Error writing block (" + page + ", " + block + "), errorcode = " + rcvBuff[6];
 				return 111;
 			} else if(error != 0) {
@@ -282,22 +282,22 @@ namespace VelleTor
 			byte[] sendBuff = new byte[8];	
 			byte[] rcvBuff = new byte[8];
 
-			Console.Out.WriteLine("Erasing Page:" + (int)(page & 0xFF));
-			sendBuff[1] = (byte)(248);
-			sendBuff[2] = (byte)(1);
-			sendBuff[3] = (byte)(32);
-			sendBuff[6] = (byte)page;
-			sendBuff[7] = (byte)(0);
+			Console.Out.WriteLine("Erasing Page:" + page);
+			sendBuff[1] = 248;
+			sendBuff[2] = 1;
+			sendBuff[3] = 32;
+			sendBuff[6] = page;
+			sendBuff[7] = 0;
 
 			ue9.extendedChecksum(ref sendBuff);
 			int error = sendRcvBuff(sendBuff, ref rcvBuff);
 
 			if(rcvBuff[6] != 0) {
-				Console.WriteLine("Erasing page " + page + " error: " + (int)rcvBuff[6]);
+				Console.WriteLine("Erasing page " + page + " error: " + rcvBuff[6]);
 				Console.Write("com ");
-				for(int i = 0; i < 8; i++) Console.Write((int)sendBuff[i] + " ");
+				for(int i = 0; i < 8; i++) Console.Write(sendBuff[i] + " ");
 				Console.Write("\nresp ");
-				for(int i = 0; i < 8; i++) Console.Write((int)rcvBuff[i] + " ");
+				for(int i = 0; i < 8; i++) Console.Write(rcvBuff[i] + " ");
 				Console.Write("\n");
 				errorMsg = "Error erasing page " + page + ", errorcode = " + rcvBuff[6];
 				return 111;
@@ -326,20 +326,20 @@ namespace VelleTor
 
 			Console.Out.WriteLine("Writing Page:" + page + " Block:" + block);
 
-			sendBuff[1] = (byte)(248);
-			sendBuff[2] = (byte)(66);
-			sendBuff[3] = (byte)(37);
-			sendBuff[6] = (byte)(page);
-			sendBuff[7] = (byte)(block);
+			sendBuff[1] = 248;
+			sendBuff[2] = 66;
+			sendBuff[3] = 37;
+			sendBuff[6] = page;
+			sendBuff[7] = block;
 
-			sendBuff[8] = (byte)76; sendBuff[9] = (byte)108; //Identifier
+			sendBuff[8] = 76; sendBuff[9] = 108; //Identifier
 			for(int i = 0; i < 128; i++) sendBuff[10 + i] = writeBuff[i];
 
 			ue9.extendedChecksum(ref sendBuff);
 			int error = sendRcvBuff(sendBuff, ref rcvBuff);
 
 			if(rcvBuff[6] != 0) {
-				Console.WriteLine("write block error: " + (int)rcvBuff[6]);
+				Console.WriteLine("write block error: " + rcvBuff[6]);
 				errorMsg = "Error writing bootloader block (" + page + ", " + block + "), errorcode = " + rcvBuff[6];
 				return 111;
 			} else if(error != 0) {
@@ -361,23 +361,23 @@ namespace VelleTor
 			byte[] sendBuff = new byte[10];
 			byte[] rcvBuff = new byte[8];
 
-			Console.Out.WriteLine("Erasing Bootloader Page:" + (int)(page & 0xFF));
-			sendBuff[1] = (byte)(248);
-			sendBuff[2] = (byte)(2);
-			sendBuff[3] = (byte)(36);
-			sendBuff[6] = (byte)page;
-			sendBuff[7] = (byte)(0);
-			sendBuff[8] = (byte)76; sendBuff[9] = (byte)108; //Identifier
+			Console.Out.WriteLine("Erasing Bootloader Page:" + page);
+			sendBuff[1] = 248;
+			sendBuff[2] = 2;
+			sendBuff[3] = 36;
+			sendBuff[6] = page;
+			sendBuff[7] = 0;
+			sendBuff[8] = 76; sendBuff[9] = 108; //Identifier
 
 			ue9.extendedChecksum(ref sendBuff);
 			int error = sendRcvBuff(sendBuff, ref rcvBuff);
 
 			if(rcvBuff[6] != 0) {
-				Console.WriteLine("Erasing page " + page + " error: " + (int)rcvBuff[6]);
+				Console.WriteLine("Erasing page " + page + " error: " + rcvBuff[6]);
 				Console.Write("com ");
-				for(int i = 0; i < 10; i++) Console.Write((int)sendBuff[i] + " ");
+				for(int i = 0; i < 10; i++) Console.Write(sendBuff[i] + " ");
 				Console.Write("\nresp ");
-				for(int i = 0; i < 8; i++) Console.Write((int)rcvBuff[i] + " ");
+				for(int i = 0; i < 8; i++) Console.Write(rcvBuff[i] + " ");
 				Console.Write("\n");
 				errorMsg = "Error erasing bootloader page " + page + ", errorcode = " + rcvBuff[6];
 				return 111;
@@ -417,7 +417,7 @@ namespace VelleTor
 			//Program flash only returns 8 bytes so skip the normal check
 			if(bytesTransferred == 8)
 			{
-				if(rcvBuff[1] != (byte)(248) || rcvBuff[2] != (byte)(1) ||
+				if(rcvBuff[1] != 248 || rcvBuff[2] != 1 ||
 					(rcvBuff[3] < 32) || (rcvBuff[3] > 37))
 				{
 					Console.Out.WriteLine("Reading error, invalid bytes 1 - 3");
@@ -484,7 +484,7 @@ namespace VelleTor
 				//Reprogram bootloader firmware from .bin file
 				if(controlFileData.type == "bin") {
 					//Erase the according pages of the bootloader
-					double total = (double)((controlFileData.endPageBL - controlFileData.startPageBL)*8) + (double)(controlFileData.endPageBL - controlFileData.startPageBL);
+					double total = (controlFileData.endPageBL - controlFileData.startPageBL)*8 + (controlFileData.endPageBL - controlFileData.startPageBL);
 					double count = 0;
 					int percent = 0, newPercent = 0;
 					bool emptyPage;
@@ -559,7 +559,7 @@ namespace VelleTor
 				((VelleTor)sender).setStatus("Programming UE9 Control... ");
 				// Pages outside the writable ranges are also counted, so progress stays consistent
 				// with the loops below.
-				double total = (double)((controlFileData.endPage - controlFileData.startPage)*8) + (double)(controlFileData.endPage - controlFileData.startPage);
+				double total = (controlFileData.endPage - controlFileData.startPage)*8 + (controlFileData.endPage - controlFileData.startPage);
 				double count = 0;
 				int percent = 0, newPercent = 0;
 				bool emptyPage;

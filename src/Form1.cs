@@ -1120,7 +1120,7 @@ namespace VelleTor
 				errorAppend = errorAppend + "\r\n";
 			}
 
-			setStatusBox( ErrorCode.toString(ErrorCode.lastError) + "\r\n" + errorAppend.ToString() );
+			setStatusBox( ErrorCode.toString(ErrorCode.lastError) + "\r\n" + errorAppend );
 
 			// Codes 660 to 669 and 670 to 679 get a box in addition to the status text.
 			if(ErrorCode.lastError < 670  &&  ErrorCode.lastError >= 660)
@@ -1282,7 +1282,7 @@ namespace VelleTor
 			// A file that needs a newer VelleTor keeps the file's line that program() showed.
 			if(ErrorCode.lastError != 4000)
 			{
-				setStatusBox( ErrorCode.toString(ErrorCode.lastError) + "\r\n" + errorAppend.ToString() );
+				setStatusBox( ErrorCode.toString(ErrorCode.lastError) + "\r\n" + errorAppend );
 			}
 
 			if(ErrorCode.lastError < 670  &&  ErrorCode.lastError >= 660)
@@ -1487,7 +1487,7 @@ namespace VelleTor
 
 			if(ErrorCode.lastError != 4000)
 			{
-				 setStatusBox(ErrorCode.toString( ErrorCode.lastError ) + "\r\n" + errorAppend.ToString() );
+				 setStatusBox(ErrorCode.toString( ErrorCode.lastError ) + "\r\n" + errorAppend );
 			}
 
 			EnableVerProgButtons(true);
@@ -2378,7 +2378,7 @@ namespace VelleTor
 				if( sendFile.Name.Length < 11)
 				{
 					System.Console.Out.WriteLine("File name is not correct");
-					errorAppend = "Could not read version # (filename is " + sendFile.Name.ToString() +") \r\n"; 
+					errorAppend = "Could not read version # (filename is " + sendFile.Name +") \r\n"; 
 					return ErrorCode.BAD_FILENAME;
 				}
 				// The value "nogo" skips parsing the filename, so only the device version is read.
@@ -2433,7 +2433,7 @@ namespace VelleTor
 				if(sendFile.Name.Length < 14)
 				{
 					System.Console.Out.WriteLine("File name is not correct");
-					errorAppend = "Could not read version # (filename is " + sendFile.Name.ToString() +")\r\n"; 
+					errorAppend = "Could not read version # (filename is " + sendFile.Name +")\r\n"; 
 					return ErrorCode.BAD_FILENAME;
 				}
 				if(fileV != "nogo")
@@ -2477,7 +2477,7 @@ namespace VelleTor
 				if(sendFile.Name.Length < 14)
 				{
 					System.Console.Out.WriteLine("File name is not correct");
-					errorAppend = "Could not read version # (filename is " + sendFile.Name.ToString() +")\r\n"; 
+					errorAppend = "Could not read version # (filename is " + sendFile.Name +")\r\n"; 
 					return ErrorCode.BAD_FILENAME;
 				}
 				else if(String.Compare(sendFile.Name.Substring(0, 3), "U3A", true) == 0 || String.Compare(sendFile.Name.Substring(0, 3), "U3B", true) == 0 || String.Compare(sendFile.Name.Substring(0, 3), "U3C", true) == 0)

@@ -123,9 +123,8 @@ namespace VelleTor
                                 throw new Exception("Could not reopen device. Device is already opened via USB in another program or process.");
                             else
                             {
-                                string ffExtraMsg = firstFoundRetryMsg;
                                 // The retry hint is appended only while isProgramming is set.
-                                ffExtraMsg = isProgramming ? " " + ffExtraMsg : "";
+                                string ffExtraMsg = isProgramming ? " " + firstFoundRetryMsg : "";
                                 throw new Exception("Could not reopen device." + ffExtraMsg);
                             }
                         }
@@ -524,17 +523,16 @@ namespace VelleTor
                     {
                         // Flat offset into the image buffer: 512 bytes per page, 32 per block. For
                         // example, page 16, block 2, byte 5 gives 8192 + 64 + 5 = 8261.
-                        uint tBuff = ((pagecounter * 512) + (blockcounter * 32) + bytecounter);
-                        tempBuff[bytecounter] = 0;
+                        uint dataPointer = ((pagecounter * 512) + (blockcounter * 32) + bytecounter);
                         if (main)
                             if (this.hwType == "b")
-                                tempBuff[bytecounter] = image.mainbufferB[tBuff];
+                                tempBuff[bytecounter] = image.mainbufferB[dataPointer];
                             else if (this.hwType == "c")
-                                tempBuff[bytecounter] = image.mainbufferC[tBuff];
+                                tempBuff[bytecounter] = image.mainbufferC[dataPointer];
                             else
-                                tempBuff[bytecounter] = image.mainbuffer[tBuff];
+                                tempBuff[bytecounter] = image.mainbuffer[dataPointer];
                         else
-                            tempBuff[bytecounter] = image.interbuffer[tBuff];
+                            tempBuff[bytecounter] = image.interbuffer[dataPointer];
 
                         if (tempBuff[bytecounter] != 255)
                         {

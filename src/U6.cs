@@ -54,7 +54,6 @@ namespace VelleTor
         public Boolean open(UInt32 localID, Boolean firstFound, ref bool claimed)
         {
             UInt32 count = U6.GetDevCount(U6.GUID);
-            bool tempResult;
             claimed = false;
             for (UInt32 i = 0; i < count; i++)
             {
@@ -63,13 +62,13 @@ namespace VelleTor
                 {
                     if (firstFound)
                     {
-                        tempResult = getDeviceInfo();
+                        getDeviceInfo();
                         claimed = false;
                         return true;
                     }
                     else
                     {
-                        tempResult = getDeviceInfo();
+                        getDeviceInfo();
                         if (this.localID == localID)
                         {
                             claimed = false;

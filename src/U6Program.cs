@@ -375,7 +375,6 @@ internal class U6Program : DeviceProgram
 						for(uint z = 0; z < 32; z++)
 						{
 							uint dataPointer = i*512 + j*32 + z;
-							data[z]=0;  
 							data[z] = image.mainbuffer[dataPointer];
 							if (data[z] != 0xff)
 							{

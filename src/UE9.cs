@@ -192,7 +192,6 @@ namespace VelleTor
         public Boolean open(UInt32 localID, Boolean firstFound, ref bool claimed)
         {
             UInt32 count = UE9.GetDevCount(UE9.GUID);
-            bool tempResult;
             claimed = false;
             for (UInt32 i = 0; i < count; i++)
             {
@@ -201,14 +200,14 @@ namespace VelleTor
                 {
                     if (firstFound)
                     {
-                        tempResult = getDeviceInfo();
+                        getDeviceInfo();
                         claimed = false;
                         return true;
                     }
 
                     else
                     {
-                        tempResult = getDeviceInfo();
+                        getDeviceInfo();
 
                         if (this.localID == localID)
                         {

@@ -136,7 +136,6 @@ namespace VelleTor
 						else if(this.localID >= 0 && this.localID <= 255)
 						{
 							//Specific board
-							this.localID.ToString();
 							if(!ue9.open((uint)localID, false, ref libAlreadyOpen))
 							{
 								if(libAlreadyOpen)

@@ -93,7 +93,7 @@ namespace VelleTor
             try
             {
                 Console.Out.WriteLine("Filename:" + file.FullName);
-                sr = new System.IO.StreamReader(new System.IO.StreamReader(file.FullName).BaseStream);
+                sr = new System.IO.StreamReader(file.FullName);
                 String line = "";
                 while ((line = sr.ReadLine()) != null)
                 {

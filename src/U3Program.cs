@@ -105,7 +105,7 @@ namespace VelleTor
             // reopened through reopen() instead of opened again.
             int count = 0;
             bool noError = false;
-            bool ljudExcep = false;
+            bool claimed = false;
             string extraErrorMsg;
 
             while (true)
@@ -117,9 +117,9 @@ namespace VelleTor
                     if (this.reconnect && this.localID != LJUD_Constants.MUST_ENUM && !firstFound)
                     {
                         Console.Out.WriteLine("U3Program: reopen");
-                        if (this.u3.reopen(ref ljudExcep) == false)
+                        if (this.u3.reopen(ref claimed) == false)
                         {
-                            if (ljudExcep)
+                            if (claimed)
                                 throw new Exception("Could not reopen device. Device is already opened via USB in another program or process.");
                             else
                             {
@@ -141,10 +141,10 @@ namespace VelleTor
                         // localID -1 opens the first device found. A value outside -1..255 calls
                         // neither open, so noError stays false and the attempt throws.
                         if (this.localID == LJUD_Constants.MUST_ENUM || firstFound)
-                            noError = u3.open(0, true, ref ljudExcep);
+                            noError = u3.open(0, true, ref claimed);
                         else if (this.localID >= 0 && this.localID <= 255)
-                            noError = u3.open((uint)this.localID, false, ref ljudExcep);
-                        if (ljudExcep)
+                            noError = u3.open((uint)this.localID, false, ref claimed);
+                        if (claimed)
                         {
                             if (this.localID == LJUD_Constants.MUST_ENUM || firstFound)
                                 extraErrorMsg = " Device is already opened via USB in another program or process.";

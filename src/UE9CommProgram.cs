@@ -206,8 +206,8 @@ namespace VelleTor
 			byte[] sndCommand = new byte[sndPacketSize];
 			uint bytesWritten = 0;
 
-			int oldStatusUpdate = 0;
 			int newStatusUpdate = 0;
+			int oldStatusUpdate = 0;
 
 			System.Threading.Thread.Sleep(20);
 
@@ -433,11 +433,11 @@ namespace VelleTor
 				// Progress counts whole 32-byte pages, so the last short page can push it past
 				// 100. For example, a 100-byte file gives 4 pages, 128 bytes and 128%. The status
 				// is only sent when the percentage rises. An empty file counts as 100% done.
-				oldStatusUpdate = fileSize == 0 ? 100 : (System.Convert.ToInt32(totBytesRead / fileSize * 100));
-				if (oldStatusUpdate > newStatusUpdate)
+				newStatusUpdate = fileSize == 0 ? 100 : (System.Convert.ToInt32(totBytesRead / fileSize * 100));
+				if (newStatusUpdate > oldStatusUpdate)
 				{
-					((VelleTor)this.sender).setStatus(oldStatusUpdate, 0);
-					newStatusUpdate = oldStatusUpdate;
+					((VelleTor)this.sender).setStatus(newStatusUpdate, 0);
+					oldStatusUpdate = newStatusUpdate;
 				}
 			}
 			//Done sending entire file
